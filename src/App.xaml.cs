@@ -1,9 +1,6 @@
 using log4net;
 using MobileConcepts.Components.Http;
-using MobileConcepts.Components.Proxy;
 using MobileConcepts.Components.SSLCertificatePinning;
-using MobileConcepts.Components.UICulture;
-using MobileConcepts.Components.Updater;
 using MobileConcepts.Helpers;
 using Newtonsoft.Json;
 using System;
@@ -31,12 +28,7 @@ using MobileConcepts.Components.Http.DnsCache;
 using Dashboard.Contracts.API.ApiClasses;
 using Dashboard.Contracts.API.OAuth;
 using Dashboard.Mixpanel;
-using Dashboard.MPAHelper.Components.Api;
-using Dashboard.MPAHelper.Helpers;
-using Dashboard.MPAHelper.Models.Localization;
 using Dashboard.MPAHelper.Tracking;
-using Dashboard.MPAHelper.Tracking.Events;
-using Dashboard.MPAHelper.Tracking.PreparedData;
 using WebInstaller.Properties;
 
 namespace WebInstaller
@@ -50,6 +42,7 @@ namespace WebInstaller
         public static void Main()
         {
             SetupCrashReporting();
+            Globals.TrackingInitializer = new TrackingInitializer<WebInstallerClickData>();
             var app = new App();
             app.InitializeComponent();
             app.Run();
@@ -121,8 +114,8 @@ namespace WebInstaller
                 BaseUri = new Uri("https://api.vpnvendor.example/cg/")
             };
 
-                var dashIpv41 = IPAddress.Parse("203.0.113.14");
-                var dashIpv42 = IPAddress.Parse("203.0.113.15");
+                var dashIpv41 = IPAddress.Parse(Settings.Default.DashIpv41);
+                var dashIpv42 = IPAddress.Parse(Settings.Default.DashIpv42);
                
                 foreach (string cgDomain in new[]
                 {

@@ -1,6 +1,4 @@
-using Dashboard.MPAHelper.Tracking.Events;
 using Dashboard.MPAHelper.Tracking;
-using Dashboard.MPAHelper.Helpers;
 using System.Threading.Tasks;
 using Dashboard.Mixpanel;
 using WebInstaller.Tracking.Events;

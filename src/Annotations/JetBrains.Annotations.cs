@@ -38,4 +38,19 @@ namespace WebInstaller.Annotations {
         [NotNull]
         public Type BaseType { get; private set; }
     }
+
+    /// <summary>
+    /// The marked element can never be null.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter | AttributeTargets.Property |
+                    AttributeTargets.Delegate | AttributeTargets.Field)]
+    public sealed class NotNullAttribute : Attribute {
+    }
+
+    /// <summary>
+    /// The method raises INotifyPropertyChanged.PropertyChanged for the property it is given.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute {
+    }
 }

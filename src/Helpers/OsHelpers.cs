@@ -14,7 +14,7 @@ namespace WebInstaller.Helpers
 			var osVersion = Environment.OSVersion.Version;
 			try
 			{
-                var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", RegistryKeyPermissionCheck.ReadSubTree);
+                var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", RegistryKeyPermissionCheck.ReadSubTree);
                 if (key != null)
 				{
 					// Newer systems have CurrentMajorVersionNumber, giving for example 10.0.19045.

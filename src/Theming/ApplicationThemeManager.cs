@@ -14,7 +14,7 @@ namespace WebInstaller.Theming
         //Private Members
         private static ApplicationThemeManager _themeManager = null;
 
-        private static Theme _currentTheme = Theme.CyberGhost;
+        private static Theme _currentTheme = Theme.ZentaVik;
 
         public static ApplicationThemeManager Current
         {
@@ -78,7 +78,7 @@ namespace WebInstaller.Theming
         /// <returns></returns>
         public string GetBaseInstallerUri()
         {
-            if (_currentTheme == Theme.CyberGhost)
+            if (_currentTheme == Theme.ZentaVik)
             {
                 return $"https://download.vpnvendor.example/windows/webinstaller/{(int)_currentTheme}/";
             }

@@ -1,7 +1,10 @@
 using ZentaVik.Controls.Controls.SpecialControls.ListComponents;
-using ZalbeLio.Helpers;
+using MobileConcepts.Helpers;
+using WebInstaller.Helpers;
+using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 using System.Windows.Input;
 using WebInstaller;
 
@@ -38,6 +41,8 @@ namespace WebInstaller.Views
 
         private void Hyperlink_OnClick(object sender, RoutedEventArgs e)
         {
+            if ((sender as Hyperlink)?.DataContext is global::WebInstaller.LicensesWindow.ThirdPartyLicense license)
+                Process.Start(new ProcessStartInfo(license.Link));
         }
     }
 }

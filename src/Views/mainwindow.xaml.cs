@@ -15,7 +15,7 @@ using System.Windows.Documents;
 using System.Windows.Navigation;
 using ZentaVik.Controls.Controls.WindowComponents.AcrylicWindow;
 using log4net;
-using ZalbeLio.Helpers;
+using MobileConcepts.Helpers;
 using WPFLocalizeExtension.Engine;
 using WebInstaller;
 using WebInstaller.Extensions;
@@ -262,9 +262,9 @@ namespace WebInstaller.Views
                 bool installationDone = await webInstaller.StartInstallation();
                 
                 if (!installationDone && !webInstaller.IsCancellationRequested) {
-                    MessageBox.Show(
+                    MessageBox.Show(string.Format(
                         CgTranslationExtension
-                            ._T("InstallationFailed", "", true)
+                            ._T("InstallationFailed", "", true), ApplicationThemeManager.Current.ProductName)
                         , Title
                         , MessageBoxButton.OK
                         , MessageBoxImage.Hand);

@@ -26,6 +26,7 @@ namespace WebInstaller.Installer.InstallationSteps
         public Task<bool> GetClickData(CancellationToken token)
         {
             Log.Info("Requesting ClickData");
+            OnOnInstallationProgressChanged(InstallationStep(), 0);
             return Globals.TrackingInitializer.UpdateClickId(_clickId, token);
         }
 

@@ -1,9 +1,8 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
-using ZentaVik.Controls.Theming;
 using Microsoft.Win32;
-using ZalbeLio.Helpers;
+using MobileConcepts.Helpers;
 using WebInstaller.Helpers;
 using WebInstaller.Helpers.Registry;
 using WebInstaller.Theming;

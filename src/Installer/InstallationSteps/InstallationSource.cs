@@ -1,13 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using ZentaVik.Controls.Theming;
+using WebInstaller.Helpers;
+using WebInstaller.Theming;
 using Dashboard.Contracts.API.ApiClasses;
 using Dashboard.Contracts.API.OAuth.DefaultParameters;
 using log4net;
-using ZalbeLio.Components.Http;
-using ZalbeLio.Extensions;
-using ZalbeLio.Helpers;
+using MobileConcepts.Components.Http;
+using MobileConcepts.Extensions;
+using MobileConcepts.Helpers;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using static System.String;
@@ -45,6 +46,8 @@ namespace WebInstaller.Installer.InstallationSteps
         }
 
         private CgApiServiceStatus CurrentServiceStatus { get; set; }
+
+        private DefaultParameterList DefaultParameterList { get; } = new DefaultParameterList();
 
         public Task<InstallationSourceData> GetSourceData(string releaseChannel)
         {
