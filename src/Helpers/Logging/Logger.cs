@@ -26,7 +26,7 @@ namespace WebInstaller.Helpers.Logging
 			};
 			patternLayout.ActivateOptions();
 
-			// The relative file name resolves against the current working directory. The file
+			// log4net resolves the relative file name against the program's own folder. The file
 			// rolls at 1 GB and keeps 5 backups, so at most about 6 GB are used.
 			var roller = new RollingFileAppender
 			{
