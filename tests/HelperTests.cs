@@ -64,10 +64,11 @@ namespace WebInstaller.Tests
         {
             Logger.Setup();
 
-            LogManager.GetLogger(typeof(LoggerTests)).Info("entry after setup");
+            var entry = "entry after setup " + Guid.NewGuid();
+            LogManager.GetLogger(typeof(LoggerTests)).Info(entry);
 
             using (var log = new FileStream(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Installer.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                Assert.Contains("INFO  WebInstaller.Tests.LoggerTests - entry after setup", new StreamReader(log).ReadToEnd());
+                Assert.Contains("INFO  WebInstaller.Tests.LoggerTests - " + entry, new StreamReader(log).ReadToEnd());
         }
     }
 }

@@ -140,13 +140,19 @@ namespace WebInstaller.Tests
         {
             var program = Path.Combine(TestSupport.NewTempDirectory(), "Dashboard");
             File.Copy("/bin/sleep", program);
-            using (var process = System.Diagnostics.Process.Start(program, "60"))
+            var process = System.Diagnostics.Process.Start(program, "60");
+            try
             {
                 Assert.False(ProcessHelpers.CloseProcess(program + ".exe", name => false));
                 Assert.False(process.HasExited);
 
                 Assert.True(ProcessHelpers.CloseProcess(program + ".exe", name => true));
                 Assert.True(process.WaitForExit(5000));
+            }
+            finally
+            {
+                if (!process.HasExited)
+                    process.Kill();
             }
         }
     }

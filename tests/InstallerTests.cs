@@ -115,7 +115,8 @@ namespace WebInstaller.Tests
         {
             var client = Path.Combine(TestSupport.NewTempDirectory(), "Dashboard");
             File.Copy("/bin/sleep", client);
-            using (var process = System.Diagnostics.Process.Start(client, "60"))
+            var process = System.Diagnostics.Process.Start(client, "60");
+            try
             {
                 var installer = Installer(true);
                 installer.OnCloseRunningProcesses += answer => answer.TrySetResult(false);
@@ -124,6 +125,9 @@ namespace WebInstaller.Tests
 
                 Assert.True(installer.IsCancellationRequested);
                 Assert.False(process.HasExited);
+            }
+            finally
+            {
                 process.Kill();
             }
         }

@@ -292,9 +292,9 @@ namespace WebInstaller.Views
             if (Array.IndexOf(Globals.SupportedLanguages, systemLang) > -1) _language = systemLang;
 
             string[] args = Environment.GetCommandLineArgs();
-            if (args.Length > 1)
+            if (args.Length > 0)
             {
-                string filename = Path.GetFileName(args[1]);
+                string filename = Path.GetFileName(args[0]);
                 if (!string.IsNullOrEmpty(filename))
                 {
                     Regex rg = new Regex(@"(.*)_([a-zA-Z0-9]{2,})_([a-zA-Z0-9]{2,})(.*)\.exe");
