@@ -113,8 +113,6 @@ namespace Dashboard.Contracts.API.ApiClasses
 
     public class CgApiServiceStatus : CgApiCall
     {
-        public string Status { get; private set; }
-
         /// <summary>
         /// Asks the API for the service status with the given parameters. Errors are thrown when
         /// throwOnError is set, else the result is false.
@@ -123,7 +121,7 @@ namespace Dashboard.Contracts.API.ApiClasses
         {
             try
             {
-                Status = await Get("servicestatus", parameters);
+                await Get("servicestatus", parameters);
                 return true;
             }
             catch (Exception) when (!throwOnError)
