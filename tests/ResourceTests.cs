@@ -33,9 +33,13 @@ namespace WebInstaller.Tests
             Assert.Contains("WebInstaller.MetaData.metaServers.json", names);
             Assert.Contains("WebInstaller.Resources.EULA." + TestSupport.Theme.ProductNameShort + ".EULA_EN.rtf", names);
             Assert.Contains("WebInstaller.Translations.Installer.resources", names);
+            Assert.DoesNotContain("WebInstaller.MetaData.MetaDataEntry.cs", names);
             using (var reader = new ResourceReader(assembly.GetManifestResourceStream("WebInstaller.g.resources")))
-                Assert.Contains("themes/" + TestSupport.Theme.ProductNameShort.ToLower() + ".baml",
-                    reader.Cast<System.Collections.DictionaryEntry>().Select(e => (string)e.Key));
+            {
+                var baml = reader.Cast<System.Collections.DictionaryEntry>().Select(e => (string)e.Key).ToList();
+                Assert.Contains("themes/" + TestSupport.Theme.ProductNameShort.ToLower() + ".baml", baml);
+                Assert.Contains("themes/brirenix.baml", baml);
+            }
         }
 
         [Fact]
