@@ -6,9 +6,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using Dashboard.Contracts.API.OAuth;
 using WebInstaller.Helpers;
+using WebInstaller.Helpers.ClickData;
 using WebInstaller.Helpers.Registry;
 using WebInstaller.Installer;
 using WebInstaller.Installer.InstallationSteps;
+using WebInstaller.Tracking.Events;
 using Xunit;
 
 namespace WebInstaller.Tests
@@ -100,6 +102,33 @@ namespace WebInstaller.Tests
 
             Assert.Equal(string.Empty, content.DownloadFile);
             Assert.Equal("UNKNOWN", content.DownloadVersion);
+        }
+
+        [Fact]
+        public async Task DownloadInstallerContent_CompletesWhenTheListedFileIsNoAbsoluteUri_OrTheTokenIsAlreadyCancelled()
+        {
+            _server.Answer("/version.json", "{\"live\":{\"File\":\"package.zip\",\"Version\":\"8.1\"}}");
+
+            var failed = new WebDownloader(_server.BaseUri).DownloadInstallerContent(CancellationToken.None, new Settings());
+            var cancelled = new WebDownloader(_server.BaseUri).DownloadInstallerContent(new CancellationToken(true), new Settings());
+
+            Assert.Same(failed, await Task.WhenAny(failed, Task.Delay(5000)));
+            Assert.Equal(string.Empty, (await failed).DownloadFile);
+            Assert.Same(cancelled, await Task.WhenAny(cancelled, Task.Delay(5000)));
+            Assert.True(cancelled.IsCanceled);
+        }
+    }
+
+    public class ContentInstallerTests
+    {
+        [Fact]
+        public async Task InstallContent_ReportsAFailedStep()
+        {
+            TestSupport.Theme.GetHashCode();
+            var installDirectory = Path.Combine(TestSupport.NewTempDirectory(), "ZentaVik 8");
+            File.WriteAllText(installDirectory, "a file where the folder belongs");
+
+            Assert.False(await new ContentInstaller(installDirectory).InstallContent(new ClickDataHelper(new WebInstallerClickData()), "en", "Uninstall {0}", "8.1"));
         }
     }
 

@@ -70,13 +70,10 @@ namespace WebInstaller.Tests
             RegistryHelper.GetLocalMaschineRegistry().CreateSubKey(Gen7Key).Close();
             _server.Answer("/version.json", "{\"beta\":{\"File\":\"" + _server.BaseUri + "package.zip\",\"Version\":\"8.2\",\"Signature\":\"\"}}");
 
-            var installation = Installer(true, "language", "DE", "releaseChannel", "Beta").StartInstallation();
+            // Under Mono the download fails where WebDownloader restricts its folder's access rules.
+            Assert.False(await Installer(true, "language", "DE", "releaseChannel", "Beta").StartInstallation());
 
-            // Under Mono the download stops where WebDownloader restricts its folder's access rules.
-            for (var wait = 0; wait < 100 && !Directory.Exists(DownloadRoot); wait++)
-                await Task.Delay(100);
             Assert.True(Directory.Exists(DownloadRoot), "the package of the click data's channel was not fetched");
-            Assert.False(installation.IsCompleted);
             Assert.Equal(new[] { "de" }, _languages);
             Assert.Equal(1, _termsShown);
             Assert.Equal(new[] { InstallationStep.RetrievingClickId, InstallationStep.UninstallingGen7, InstallationStep.Downloading }, _steps.ToArray());

@@ -77,6 +77,7 @@ namespace WebInstaller.Helpers
 				}
 				catch
 				{
+					service.Close();
 					return false;
 				}
 			else

@@ -104,7 +104,18 @@ namespace WebInstaller.Helpers
 			else
 				tcs.SetResult(true);
 
-			process.Start();
+			try
+			{
+				process.Start();
+			}
+			catch
+			{
+				process.Dispose();
+				throw;
+			}
+
+			if (!waitForExit)
+				process.Dispose();
 
 			return tcs.Task;
 		}
@@ -131,15 +142,15 @@ namespace WebInstaller.Helpers
 			if (overrideFileExistCheck || File.Exists(aProcessInfo.FileName))
 				try
 				{
-					var process = Process.Start(aProcessInfo);
-					if (process != null)
-					{
-						// The wait is capped at 100 ms, but ReadToEnd then blocks until the
-						// process closes its output. The returned text is therefore the full
-						// output, and this call can block for as long as the process runs.
-						process.WaitForExit(100);
-						return process.StandardOutput.ReadToEnd();
-					}
+					using (var process = Process.Start(aProcessInfo))
+						if (process != null)
+						{
+							// The wait is capped at 100 ms, but ReadToEnd then blocks until the
+							// process closes its output. The returned text is therefore the full
+							// output, and this call can block for as long as the process runs.
+							process.WaitForExit(100);
+							return process.StandardOutput.ReadToEnd();
+						}
 				}
 				catch (Exception)
 				{

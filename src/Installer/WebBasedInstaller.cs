@@ -112,8 +112,7 @@ namespace WebInstaller.Installer
 
                 var contentInstaller = new ContentInstaller(_installDirectory);
                 contentInstaller.OnInstallationProgressChanged += ReportProgress;
-                await contentInstaller.InstallContent(clickData, _language, OnUninstallerStartMenuNameRequired?.Invoke(), content.DownloadVersion);
-                return true;
+                return await contentInstaller.InstallContent(clickData, _language, OnUninstallerStartMenuNameRequired?.Invoke(), content.DownloadVersion);
             }
             catch (OperationCanceledException)
             {

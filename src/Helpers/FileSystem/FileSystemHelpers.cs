@@ -79,7 +79,9 @@ namespace WebInstaller.Helpers.FileSystem
 				}
 				catch (Exception)
 				{
-					// ignored
+					// The placeholder is removed, as after a save that wrote nothing.
+					if (File.Exists(shortCutFile))
+						File.Delete(shortCutFile);
 				}
 			}
 

@@ -54,22 +54,22 @@ namespace WebInstaller.Installer.InstallationSteps
                     return false;
                 }
 
-                var totalSize = archive.Entries.Where(e => !e.IsDirectory).Sum(e => e.Size);
-                double currentSize = 0;
-                var lastProgress = -1;
-                archive.EntryExtractionEnd += (sender, entry) =>
-                {
-                    currentSize += entry.Item.Size;
-                    var progress = (int)Math.Round(currentSize / totalSize * 100);
-                    if (lastProgress != progress)
-                    {
-                        lastProgress = progress;
-                        OnInstallationProgressChanged?.Invoke(InstallationStep(), progress);
-                    }
-                };
-
                 try
                 {
+                    var totalSize = archive.Entries.Where(e => !e.IsDirectory).Sum(e => e.Size);
+                    double currentSize = 0;
+                    var lastProgress = -1;
+                    archive.EntryExtractionEnd += (sender, entry) =>
+                    {
+                        currentSize += entry.Item.Size;
+                        var progress = (int)Math.Round(currentSize / totalSize * 100);
+                        if (lastProgress != progress)
+                        {
+                            lastProgress = progress;
+                            OnInstallationProgressChanged?.Invoke(InstallationStep(), progress);
+                        }
+                    };
+
                     archive.WriteToDirectory(_installationPath, new ExtractionOptions { ExtractFullPath = true, Overwrite = true });
                     return true;
                 }

@@ -44,7 +44,7 @@ namespace WebInstaller.Installer.InstallationSteps
             return Installer.InstallationStep.Installing;
         }
 
-        public Task InstallContent(ClickDataHelper clickData, string installLanguage, string uninstallerShortCutName, string installVersion)
+        public Task<bool> InstallContent(ClickDataHelper clickData, string installLanguage, string uninstallerShortCutName, string installVersion)
         {
             return Task.Run(async () =>
             {
@@ -60,7 +60,7 @@ namespace WebInstaller.Installer.InstallationSteps
                     OnInstallationProgressChanged?.Invoke(InstallationStep(), 20);
 
                     Log.Info("Process click data");
-                    ProcessClickData(clickData);
+                    await ProcessClickData(clickData);
 
                     OnInstallationProgressChanged?.Invoke(InstallationStep(), 40);
                     
@@ -106,10 +106,12 @@ namespace WebInstaller.Installer.InstallationSteps
                     ProcessExecuteHelpers.ExecuteProcessUnElevated(_executable, startArgs);
 
                     OnInstallationProgressChanged?.Invoke(InstallationStep(), 100);
+                    return true;
                 }
                 catch (Exception ex)
                 {
                     Log.Fatal("ContentInstaller failed", ex);
+                    return false;
                 }
             });
         }
@@ -238,7 +240,7 @@ namespace WebInstaller.Installer.InstallationSteps
             
         }
 
-        private async void ProcessClickData(ClickDataHelper clickDataHelper)
+        private async Task ProcessClickData(ClickDataHelper clickDataHelper)
         {
             if (Environment.GetCommandLineArgs().Contains("/upgrade"))
             {
@@ -297,13 +299,13 @@ namespace WebInstaller.Installer.InstallationSteps
 
         private void CreateDebugLogDir()
         {
-            // create log directory in installation path and allow access for every user
+            // create log directory in installation path and allow every user to write to it
             var logPath = Path.Combine(_installDirectory, "ExceptionLogs");
             Directory.CreateDirectory(logPath);
             var logDir = new DirectoryInfo(logPath);
             var logDirAccessControl = logDir.GetAccessControl();
             var worldAccessIdentity = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-            logDirAccessControl.AddAccessRule(new FileSystemAccessRule(worldAccessIdentity, FileSystemRights.FullControl, AccessControlType.Allow));
+            logDirAccessControl.AddAccessRule(new FileSystemAccessRule(worldAccessIdentity, FileSystemRights.Modify, AccessControlType.Allow));
             logDir.SetAccessControl(logDirAccessControl);
         }
     }

@@ -54,11 +54,11 @@ namespace WebInstaller.Installer.InstallationSteps
             var completionSource = new TaskCompletionSource<InstallationSourceData>();
             Task.Run(() =>
             {
-                var webClient = new DnsCachingWebClient();
                 string data;
                 try
                 {
-                    data = webClient.DownloadString(_versionUri);
+                    using (var webClient = new DnsCachingWebClient())
+                        data = webClient.DownloadString(_versionUri);
                 }
                 catch (Exception)
                 {

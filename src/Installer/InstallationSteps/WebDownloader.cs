@@ -3,8 +3,8 @@
  * DownloadInstallerContent reads the channel's entry from version.json next to the base URI,
  * downloads the listed file into a new per-call folder, and checks the file's RSA signature when
  * the transfer ends. Progress events go out as 0, then each new percentage, then 100. The returned
- * task is completed by hand through a TaskCompletionSource, and in both failure cases DownloadFile
- * is an empty string.
+ * task is completed by hand through a TaskCompletionSource: it is cancelled with the token, and
+ * when a step or the check fails DownloadFile is an empty string.
  */
 using System;
 using System.ComponentModel;
@@ -76,7 +76,7 @@ namespace WebInstaller.Installer.InstallationSteps
                 var webClient = new DnsCachingWebClient();
                 // Cancelling the token stops an in-flight WebClient transfer, not only the
                 // Task.Run start.
-                token.Register(webClient.CancelAsync);
+                var cancelRegistration = token.Register(webClient.CancelAsync);
                 var directory = PrepareDownloadDirectory();
                 // A GUID name keeps the extension of the remote file, so "setup.exe" becomes
                 // something like "<guid>.exe" and cannot clash with earlier downloads.
@@ -95,6 +95,21 @@ namespace WebInstaller.Installer.InstallationSteps
 
                 webClient.DownloadFileCompleted += delegate(object sender, AsyncCompletedEventArgs e)
                 {
+                    cancelRegistration.Dispose();
+                    webClient.Dispose();
+                    if (e.Cancelled)
+                    {
+                        taskCompletion.SetCanceled();
+                        return;
+                    }
+
+                    if (e.Error != null)
+                    {
+                        Log.Fatal("Download failed", e.Error);
+                        taskCompletion.SetResult(new DownloaderContent() {DownloadFile = string.Empty, DownloadVersion = sourceData.Version});
+                        return;
+                    }
+
                     OnInstallationProgressChanged?.Invoke(InstallationStep(), 100);
                     Log.Info("Download complete, checking file signature");
                     // Only the path of a file that passes the check is returned. On a failed check
@@ -114,7 +129,19 @@ namespace WebInstaller.Installer.InstallationSteps
 
                 Log.Info("Downloading content");
                 webClient.DownloadFileAsync(file, fileLocal);
-            }, token);
+            }, token).ContinueWith(run =>
+            {
+                // A cancelled start or a failed step before the transfer completes the task too.
+                if (run.IsCanceled)
+                {
+                    taskCompletion.SetCanceled();
+                }
+                else if (run.IsFaulted)
+                {
+                    Log.Fatal("Download failed", run.Exception);
+                    taskCompletion.SetResult(new DownloaderContent() {DownloadFile = string.Empty, DownloadVersion = "UNKNOWN"});
+                }
+            }, TaskContinuationOptions.ExecuteSynchronously);
             return taskCompletion.Task;
         }
 
