@@ -60,15 +60,15 @@ namespace WebInstaller
             options.Environment = "Live";
 #endif
                 options.Release = HelperFunctions.AppVersion.ToString();
-                   options.SetBeforeSend((SentryEvent requester) =>
+                   options.SetBeforeSend((SentryEvent sentryEvent) =>
                 {
-                    requester.ServerName = string.Empty;
-                    if (!string.IsNullOrEmpty(requester.Contexts.Device.Name))
+                    sentryEvent.ServerName = string.Empty;
+                    if (!string.IsNullOrEmpty(sentryEvent.Contexts.Device.Name))
                     {
-                        requester.Contexts.Device.Name = string.Empty;
+                        sentryEvent.Contexts.Device.Name = string.Empty;
                     }
-                    requester.User.Username = HelperFunctions.RandomString(20);
-                    return requester;
+                    sentryEvent.User.Username = HelperFunctions.RandomString(20);
+                    return sentryEvent;
                 });
              });
             
@@ -252,15 +252,15 @@ namespace WebInstaller
 
                 using (var reader = new StreamReader(resourceStream))
                 {
-                    var jsonReader = new JsonSerializer();
+                    var serializer = new JsonSerializer();
                     try
                     {
-                        return ((Dictionary<string, string[]>)jsonReader.Deserialize(reader,
+                        return ((Dictionary<string, string[]>)serializer.Deserialize(reader,
                                 typeof(Dictionary<string, string[]>)))
                             .Select(x => new MetaDataEntry(x.Key, x.Value.ToList()))
                             .ToList();
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         return null;
                     }
@@ -290,7 +290,7 @@ namespace WebInstaller
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
