@@ -230,8 +230,8 @@ namespace WebInstaller.Installer.InstallationSteps
                     scope = DataProtectionScope.LocalMachine;
                 }
 
-                var encryptedPassword = ProtectedData.Protect(Encoding.UTF8.GetBytes(aString), null, scope);
-                return Convert.ToBase64String(encryptedPassword);
+                var encryptedBytes = ProtectedData.Protect(Encoding.UTF8.GetBytes(aString), null, scope);
+                return Convert.ToBase64String(encryptedBytes);
             }
             catch (CryptographicException)
             {
@@ -263,7 +263,7 @@ namespace WebInstaller.Installer.InstallationSteps
                     settingsKey?.SetValue("AffiliateId", clickDataHelper.AffiliateId);
                 }
 
-                if (clickDataHelper.InstallationCounter < 5)
+                if (clickDataHelper.InstallationCounter < Globals.MaxUniqueInstallations)
                 {
                     if (!string.IsNullOrEmpty(Dashboard.Mixpanel.TrackingFramework.Mixpanel.BaseMixpanelObject.DistinctId))
                     {

@@ -66,7 +66,7 @@ namespace WebInstaller.Installer.InstallationSteps
                 }
                 OnInstallationProgressChanged?.Invoke(this.InstallationStep(), 80);
 
-                var desktopShortCut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "ZentaVik 7.lnk");
+                var desktopShortCut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), Gen7ProductName + ".lnk");
                 if (File.Exists(desktopShortCut))
                 {
                     File.Delete(desktopShortCut);
