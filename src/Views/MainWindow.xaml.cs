@@ -225,8 +225,7 @@ namespace WebInstaller.Views
             return Task.Run(async () => {
                 var newFilename = $"{Path.GetTempPath()}{Guid.NewGuid()}.exe";
 
-                var tempCurrentFile = Assembly.GetExecutingAssembly().Location;
-                File.Copy(tempCurrentFile, newFilename);
+                File.Copy(Assembly.GetExecutingAssembly().Location, newFilename);
                 
                 await ProcessHelpers.RunProcessAsync(newFilename, "/continue", false, true).ConfigureAwait(false);
             });

@@ -71,7 +71,7 @@ namespace WebInstaller.Helpers.FileSystem
 					// placeholder is removed and false is returned.
 					if (File.ReadAllBytes(shortCutFile).Length == 0)
                     {
-                        System.IO.File.Delete(shortCutFile);
+                        File.Delete(shortCutFile);
                         return false;
                     }
                     

@@ -27,8 +27,6 @@ namespace WebInstaller.Helpers.RSA
                 try
                 {
 	                rsa.ImportParameters(publicKey);
-	                var sha512 = new SHA512Managed();
-	                sha512.ComputeHash(signedBytes);
 	                success = rsa.VerifyData(bytesToVerify, CryptoConfig.MapNameToOID("SHA512"), signedBytes);
                 }
                 catch (CryptographicException e)
@@ -71,11 +69,9 @@ namespace WebInstaller.Helpers.RSA
 
                 // VerifyData hashes its input again with SHA-512. The signature must therefore be
                 // made over the 64-byte file digest treated as data, not over the file itself.
-                byte[] dataToVerify = hashValue;
                 byte[] signedData = Convert.FromBase64String(signature);
 
-                bool result = rsa.VerifyData(dataToVerify, CryptoConfig.MapNameToOID("SHA512"), signedData);
-                return result;
+                return rsa.VerifyData(hashValue, CryptoConfig.MapNameToOID("SHA512"), signedData);
             }
             catch (Exception)
             {
