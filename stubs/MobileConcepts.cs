@@ -2,7 +2,7 @@
  * Stand-in for the maker's shared library (MobileConcepts), which is not published. It holds only
  * the members the installer calls: a WebClient that can bypass DNS with the installer's own address
  * tables, certificate validation, starting a process, the global settings key and a string
- * extension. The code uses the library under the older name ZalbeLio as well; both point here.
+ * extension.
  */
 using System;
 using System.Collections.Generic;
